@@ -155,7 +155,7 @@ namespace BotManagerDotNetAgent.Services
             if (detectionResult.ActionType.HasValue)
             {
                 int actionType = detectionResult.ActionType.Value;
-                if (actionType == (int)BlockActionType.Pass)
+                if (actionType == Constants.BotManagerConstants.ActionType.PASS)
                 {
                     if (detectionResult.DetectionType > 0)
                     {
@@ -542,13 +542,13 @@ namespace BotManagerDotNetAgent.Services
 
             return new DetectResultResponse(
                 code: detectionResult.Code,
-                detectionType: detectionResult.DetectionType,
+                blockType: detectionResult.DetectionType,
                 message: detectionResult.Message,
                 whitelistCodes: detectionResult.WhitelistCodes,
                 sessionId: onlySessionId,
-                userId: customId,
+                loginId: customId,
                 redirectUrl: redirectUrlResult,
-                currentUrl: PageUtils.GetAbsoluteUri(request),
+                originalUrl: PageUtils.GetAbsoluteUri(request),
                 bypassKey: bypassKey
             );
         }
