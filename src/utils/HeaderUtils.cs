@@ -25,7 +25,7 @@ namespace BotManagerDotNetAgent.Utils
 
                 if (response is HttpListenerResponse httpListenerResponse)
                 {
-                    httpListenerResponse.Headers.Set(key, value);
+                    httpListenerResponse.AppendHeader(key, value);
                     return;
                 }
 

@@ -44,7 +44,7 @@ namespace BotManagerDotNetAgent.Config
             LogLevel = !string.IsNullOrEmpty(logLevel) ? logLevel.ToUpper() : "ERROR";
             PreventBypass = preventBypass;
             PreventBypassMinutes = preventBypassMinutes > 0 ? preventBypassMinutes : 5;
-            PreventBypassGraceSeconds = PreventBypassGraceSeconds > 0 ? PreventBypassGraceSeconds : 30;
+            this.PreventBypassGraceSeconds = PreventBypassGraceSeconds > 0 ? PreventBypassGraceSeconds : 30;
             GoodBots = goodBots ?? new List<string>();
             CookieDomainPrefixedWithDot = cookieDomainPrefixedWithDot;
             PreventBypassMaxAttempts = preventBypassMaxAttempts > 0 ? preventBypassMaxAttempts : 3;

@@ -691,7 +691,7 @@ namespace BotManagerDotNetAgent.Services
                 .Append("&sessionId=").Append(sessionId)
                 .Append("&agentTag=").Append(BotManager.GetAgentVersion())
                 .Append("&loginId=").Append(TransformUtils.EncodeBase64(loginId))
-                .Append("&redirectUrl=").Append(TransformUtils.EncodeUri(redirectUrl));
+                .Append("&redirectUrl=").Append(UrlEncoder.UrlEncode(redirectUrl));
             if (!string.IsNullOrEmpty(bypassKey))
             {
                 resultUrl.Append("&").Append(bypassKey);
@@ -730,7 +730,7 @@ namespace BotManagerDotNetAgent.Services
                     .Append("&sessionId=").Append(sessionId)
                     .Append("&agentTag=").Append(BotManager.GetAgentVersion())
                     .Append("&loginId=").Append(TransformUtils.EncodeBase64(loginId))
-                    .Append("&redirectUrl=").Append(TransformUtils.EncodeUri(redirectUrl))
+                    .Append("&redirectUrl=").Append(UrlEncoder.UrlEncode(redirectUrl))
                     .ToString();
             }
             catch (Exception e)
