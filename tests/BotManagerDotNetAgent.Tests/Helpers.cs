@@ -12,6 +12,7 @@ using System.Web;
 using System.Web.Hosting;
 using BotManagerDotNetAgent.Config;
 using BotManagerDotNetAgent.Domain;
+using BotManagerDotNetAgent.Models;
 using BotManagerDotNetAgent.Services;
 using Xunit;
 
@@ -174,7 +175,7 @@ namespace BotManagerDotNetAgent.Tests
     {
         public static BotManagerConfig.Builder Config(DetectionServer server)
         {
-            return new BotManagerConfig.Builder().ServerUrl(server.Url).ProtectionUrl("http://protect.example:8091")
+            return new BotManagerConfig.Builder().ServerUrl(server.Url).ProtectionUrl("http://protect.example:8091/bm")
                 .TenantId("t1").DomainName("example.com");
         }
 
@@ -189,6 +190,26 @@ namespace BotManagerDotNetAgent.Tests
             {
                 BotManager.Initialize(config);
             }
+        }
+
+        public static Reply Page(string path, params string[] headers)
+        {
+            return Http.Send((request, response) => BotManager.DetectPage(request, response), path, headers);
+        }
+
+        public static Reply Api(string path, params string[] headers)
+        {
+            return Http.Send((request, response) => BotManager.DetectApi(request, response), path, headers);
+        }
+
+        public static DetectResultResponse Result(Dictionary<string, string> parameters, string path, params string[] headers)
+        {
+            return (DetectResultResponse)Http.Send((request, response) => BotManager.DetectResult(request, response, parameters), path, headers).Result;
+        }
+
+        public static long Now()
+        {
+            return (long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds;
         }
     }
 }
