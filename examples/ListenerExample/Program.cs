@@ -43,7 +43,7 @@ namespace BotManagerDotNetAgent.Examples
                 string user = request.QueryString["user"];
                 Dictionary<string, string> parameters = user == null ? null : new Dictionary<string, string> { { "customId", user } };
                 string path = request.Url.AbsolutePath;
-                string body = null;
+                string body;
                 if (path.StartsWith("/api/"))
                 {
                     body = BotManager.DetectApi(request, response, parameters) ? "API call allowed: " + path : null;

@@ -62,8 +62,9 @@ namespace BotManagerDotNetAgent.Stubs
                 context.Response.StatusCode = 400;
                 verdict = new { code = 400, message = "rule 1: tenantId or sessionId missing" };
             }
-            Console.WriteLine("[DetectionServer] sessionId={0} userAgent={1} verdict={2}", sessionId, userAgent, JsonConvert.SerializeObject(verdict));
-            byte[] body = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(verdict));
+            string json = JsonConvert.SerializeObject(verdict);
+            Console.WriteLine("[DetectionServer] sessionId={0} userAgent={1} verdict={2}", sessionId, userAgent, json);
+            byte[] body = Encoding.UTF8.GetBytes(json);
             context.Response.ContentType = "application/json";
             context.Response.OutputStream.Write(body, 0, body.Length);
         }
