@@ -12,6 +12,9 @@ namespace BotManagerDotNetAgent.Utils
     {
         private static readonly TraceSource Logger = BotManager.Logger;
 
+        // second-level labels that, under a two-letter country code, are a public suffix: www.example.com.cn → example.com.cn
+        private static readonly string[] CountrySecondLevelLabels = { "com", "net", "org", "edu", "ac" };
+
         public static string GetCookieValue(object request, string key)
         {
             try
@@ -171,7 +174,8 @@ namespace BotManagerDotNetAgent.Utils
                 }
 
                 // 获取主域名，如 www.example.co.uk → example.co.uk，或 www.example.com → example.com
-                var mainDomain = (parts.Length > 2 && (parts[parts.Length - 2] == "co" || parts[parts.Length - 2] == "gov"))
+                var mainDomain = (parts.Length > 2 && (parts[parts.Length - 2] == "co" || parts[parts.Length - 2] == "gov"
+                                    || (parts[parts.Length - 1].Length == 2 && CountrySecondLevelLabels.Contains(parts[parts.Length - 2]))))
                                 ? string.Join(".", parts[parts.Length - 3], parts[parts.Length - 2], parts[parts.Length - 1])
                                 : string.Join(".", parts[parts.Length - 2], parts[parts.Length - 1]);
 

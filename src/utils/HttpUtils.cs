@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using BotManagerDotNetAgent.Domain;
 
@@ -93,7 +94,7 @@ namespace BotManagerDotNetAgent.Utils
                 request.KeepAlive = true;
                 request.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
                 
-                request.BeginGetResponse(asyncRequest =>
+                IAsyncResult result = request.BeginGetResponse(asyncRequest =>
                 {
                     try
                     {
@@ -109,6 +110,14 @@ namespace BotManagerDotNetAgent.Utils
                         tcs.SetException(ex);
                     }
                 }, request);
+                // Timeout holds only for GetResponse: abort the request when no answer comes in time
+                ThreadPool.RegisterWaitForSingleObject(result.AsyncWaitHandle, (state, timedOut) =>
+                {
+                    if (timedOut)
+                    {
+                        ((HttpWebRequest)state).Abort();
+                    }
+                }, request, timeout, true);
             }
             catch (Exception ex)
             {

@@ -28,8 +28,8 @@ namespace BotManagerDotNetAgent.Utils
 
                 var requestType = request.GetType();
 
-                // 1. ASP.NET 传统 HttpRequest.UserHostAddress
-                var userHostAddressProp = requestType.GetProperty("UserHostAddress");
+                // 1. ASP.NET 传统 HttpRequest.UserHostAddress (an HttpListenerRequest's is the server's own address)
+                var userHostAddressProp = request is System.Net.HttpListenerRequest ? null : requestType.GetProperty("UserHostAddress");
                 if (userHostAddressProp != null)
                 {
                     string userHostAddress = userHostAddressProp.GetValue(request, null)?.ToString();
@@ -39,8 +39,9 @@ namespace BotManagerDotNetAgent.Utils
                     }
                 }
                 
-                // headers from the request's Headers property
-                var headersProp = requestType.GetProperty("Headers");
+                // headers from the request's Headers property, only where the request has no remote address of its own
+                var headersProp = requestType.GetProperty("RemoteEndPoint") == null && requestType.GetMethod("GetRemoteAddr") == null
+                    ? requestType.GetProperty("Headers") : null;
                 if (headersProp != null)
                 {
                     var headersObj = headersProp.GetValue(request, null);

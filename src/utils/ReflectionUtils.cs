@@ -12,7 +12,7 @@ namespace BotManagerDotNetAgent.Utils
 
             if (paramTypes == null || paramTypes.Length == 0)
             {
-                methodInfo = type.GetMethod(methodName, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+                methodInfo = type.GetMethod(methodName, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance, null, Type.EmptyTypes, null);
             }
             else
             {
@@ -29,7 +29,7 @@ namespace BotManagerDotNetAgent.Utils
 
             if (paramTypes == null || paramTypes.Length == 0)
             {
-                methodInfo = type.GetMethod(methodName, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+                methodInfo = type.GetMethod(methodName, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance, null, Type.EmptyTypes, null);
             }
             else
             {

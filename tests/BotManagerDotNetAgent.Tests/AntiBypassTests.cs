@@ -19,6 +19,8 @@ namespace BotManagerDotNetAgent.Tests
         {
             yield return new object[] { "/page", "Cookie: spf_sid_key=" + Proof(0), null };
             yield return new object[] { "/page", "Cookie: spf_sid_key=" + Proof(400), "/deny/index.html" };
+            yield return new object[] { "/page", "Cookie: spf_sid_key=" + Proof(-3600), "/deny/index.html" };
+            yield return new object[] { "/page?nnbk_state=" + Proof(-3600, ":1"), "X-None: 1", "/deny/index.html" };
             yield return new object[] { "/page?nnbk_state=" + Proof(400, ":1"), "X-None: 1", "/deny/index.html" };
             yield return new object[] { "/page?nnbk_state=bm90LWEtc3RhdGU%3D", "X-None: 1", "/deny/index.html" };
             yield return new object[] { "/page", "Cookie: c_bk_sid=" + Proof(0, ":2"), null };

@@ -32,6 +32,10 @@ namespace BotManagerDotNetAgent.Tests
                 Assert.Contains("&loginId=YWxpY2U=&redirectUrl=http%3A%2F%2F127.0.0.1%3A", result.RedirectUrl);
                 Assert.EndsWith("/page?x=1", result.OriginalUrl);
                 Assert.Null(result.BypassKey);
+
+                DetectResultResponse first = Agent.Result(null, "/page", "User-Agent: curl/8");
+                Assert.Equal(server.Query["sessionId"], first.SessionId);
+                Assert.Contains("&sessionId=" + first.SessionId + "&", first.RedirectUrl);
             }
         }
 

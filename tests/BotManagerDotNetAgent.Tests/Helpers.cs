@@ -109,8 +109,9 @@ namespace BotManagerDotNetAgent.Tests
                 listener.Start();
                 Task<string> client = Task.Run(() =>
                 {
-                    using (TcpClient tcp = new TcpClient("127.0.0.1", port))
+                    using (TcpClient tcp = new TcpClient(new IPEndPoint(IPAddress.Parse("127.0.0.2"), 0)))
                     {
+                        tcp.Connect("127.0.0.1", port);
                         string text = "GET " + path + " HTTP/1.1\r\nHost: 127.0.0.1:" + port + "\r\nConnection: close\r\n"
                             + string.Concat(headers.Select(h => h + "\r\n")) + "\r\n";
                         byte[] bytes = Encoding.ASCII.GetBytes(text);

@@ -1,3 +1,4 @@
+using System.Web;
 using BotManagerDotNetAgent.Config;
 using BotManagerDotNetAgent.Domain;
 using Xunit;
@@ -32,6 +33,8 @@ namespace BotManagerDotNetAgent.Tests
 
                 Assert.True((bool)Agent.Page("/page", "User-Agent: curl/8").Result);
                 Assert.Equal(999, Agent.Result(null, "/page", "User-Agent: curl/8").Code);
+                HttpContext context = Http.WebContext("http://www.example.com/page", "User-Agent: curl/8");
+                Assert.Equal("[BotManager] Config Not Initialized", BotManager.DetectResult(context.Request, context.Response).Message);
                 Assert.Equal(0, server.Calls);
             }
         }

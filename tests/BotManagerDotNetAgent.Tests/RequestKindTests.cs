@@ -31,7 +31,7 @@ namespace BotManagerDotNetAgent.Tests
                     passed = (bool)reply.Result;
                     setCookies = reply.Headers("Set-Cookie");
                     agentHeader = reply.Header("X-BotManager-Agent");
-                    ip = "127.0.0.1";
+                    ip = "127.0.0.2";
                 }
                 else
                 {
@@ -74,6 +74,7 @@ namespace BotManagerDotNetAgent.Tests
         [Theory]
         [InlineData("www.example.com", true, ".example.com")]
         [InlineData("shop.co.uk", true, ".shop.co.uk")]
+        [InlineData("www.shop.com.cn", true, ".shop.com.cn")]
         [InlineData("www.example.com", false, "example.com")]
         [InlineData("203.0.113.7", true, null)]
         [InlineData("localhost", true, null)]

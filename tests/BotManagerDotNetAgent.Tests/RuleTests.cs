@@ -14,6 +14,7 @@ namespace BotManagerDotNetAgent.Tests
             Assert.Equal("a+b%2F%3F%26%C3%A9-_.~Z9", UrlEncoder.UrlEncode("a b/?&é-_.~Z9"));
             Assert.Equal("", UrlEncoder.UrlEncode(null));
             Assert.Equal("a b/?&x%zz", UrlEncoder.UrlDecode("a+b%2F%3f%26x%zz"));
+            Assert.Equal("é 张三 ü", UrlEncoder.UrlDecode(UrlEncoder.UrlEncode("é 张三") + " ü"));
         }
 
         [Fact]
@@ -69,6 +70,23 @@ namespace BotManagerDotNetAgent.Tests
                 AggregateException failure = Assert.Throws<AggregateException>(() => HttpUtils.SendGetAsync(server.Url + "/detect", null, 1000).Result);
                 Assert.IsType<WebException>(failure.InnerException);
             }
+        }
+
+        private sealed class ForwardedRequest
+        {
+            public Dictionary<string, string[]> Headers { get; set; }
+            public IPEndPoint RemoteEndPoint { get; set; }
+        }
+
+        [Fact]
+        public void GetClientIpTakesTheRemoteAddressOverAForwardedHeader()
+        {
+            ForwardedRequest request = new ForwardedRequest
+            {
+                Headers = new Dictionary<string, string[]> { { "X-Forwarded-For", new[] { "203.0.113.9" } } },
+                RemoteEndPoint = new IPEndPoint(IPAddress.Parse("203.0.113.7"), 40000)
+            };
+            Assert.Equal("203.0.113.7", IPUtils.GetClientIp(request));
         }
     }
 }

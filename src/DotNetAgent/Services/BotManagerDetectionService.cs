@@ -463,7 +463,7 @@ namespace BotManagerDotNetAgent.Services
                 }
                 long now = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds;
                 long expirationTime = _config.PreventBypassMinutes * 60 + _config.PreventBypassGraceSeconds;
-                bool isValid = (now - timestamp) <= expirationTime;
+                bool isValid = (now - timestamp) <= expirationTime && (timestamp - now) <= _config.PreventBypassGraceSeconds;
                 if (!isValid)
                 {
                     Logger.TraceEvent(TraceEventType.Warning, 15, string.Format("[BotManager] spf_sid_key timestamp expired: {0}", spfSidKey));
@@ -501,7 +501,7 @@ namespace BotManagerDotNetAgent.Services
 
                 long now = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds;
                 long expirationTime = _config.PreventBypassMinutes * 60 + _config.PreventBypassGraceSeconds;
-                bool isValidTimestamp = (now - timestamp) <= expirationTime;
+                bool isValidTimestamp = (now - timestamp) <= expirationTime && (timestamp - now) <= _config.PreventBypassGraceSeconds;
                 if (!isValidTimestamp)
                 {
                     Logger.TraceEvent(TraceEventType.Warning, 20, string.Format("[BotManager] nnbk_state timestamp expired: {0}", decodedState));
@@ -615,7 +615,7 @@ namespace BotManagerDotNetAgent.Services
 
             HeaderUtils.SetHeader(response, "X-BotManager-Agent", BotManager.GetAgentVersion());
             BlockResponse detectionResultResponse = SendDetectionRequest(request, sessionId, customId, domainName, tenantId, ip);
-            DetectResultResponse detectResultResponse = MakeDetectResultResponse(request, detectionResultResponse, onlySessionId, customId);
+            DetectResultResponse detectResultResponse = MakeDetectResultResponse(request, detectionResultResponse, sessionId, customId);
 
             Logger.TraceEvent(TraceEventType.Verbose, 4, string.Format("[BotManager] No block detected for sessionId: {0}", sessionId));
             return detectResultResponse;

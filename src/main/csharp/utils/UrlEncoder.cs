@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Text;
 
 namespace BotManagerDotNetAgent.Utils {
@@ -35,31 +36,33 @@ namespace BotManagerDotNetAgent.Utils {
                 return string.Empty;
             }
 
-            var builder = new StringBuilder();
-            int length = value.Length;
+            var builder = new List<byte>();
+            // Work on the UTF-8 bytes, so that percent-encoded multi-byte characters decode whole
+            var bytes = Encoding.UTF8.GetBytes(value);
+            int length = bytes.Length;
 
             for (int i = 0; i < length; i++) {
-                char c = value[i];
+                char c = (char)bytes[i];
 
                 if (c == '+') {
                     // '+' is space in IIS
-                    builder.Append(' ');
+                    builder.Add((byte)' ');
                 } else if (c == '%' && i + 2 < length) {
                     // Percent-encoded
-                    if (int.TryParse(value.Substring(i + 1, 2), 
+                    if (int.TryParse(Encoding.ASCII.GetString(bytes, i + 1, 2), 
                                     System.Globalization.NumberStyles.HexNumber, 
                                     System.Globalization.CultureInfo.InvariantCulture, 
                                     out int val)) {
-                        builder.Append((char)val);
+                        builder.Add((byte)val);
                         i += 2;
                     } else {
-                        builder.Append(c);
+                        builder.Add(bytes[i]);
                     }
                 } else {
-                    builder.Append(c);
+                    builder.Add(bytes[i]);
                 }
             }
-            return builder.ToString();
+            return Encoding.UTF8.GetString(builder.ToArray());
         }
 
         // Safe characters that don't need encoding (IIS-like)
