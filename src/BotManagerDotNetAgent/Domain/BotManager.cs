@@ -1,4 +1,5 @@
 using BotManagerDotNetAgent.Config;
+using BotManagerDotNetAgent.Constants;
 using BotManagerDotNetAgent.Services;
 using BotManagerDotNetAgent.Utils;
 using System;
@@ -46,13 +47,13 @@ namespace BotManagerDotNetAgent.Domain
             try
             {
                 var version = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion;
-                return "BM-DotNet-agent-" + (version ?? "unknown");
+                return BotManagerConstants.AGENT_NAME + "-" + (version ?? "unknown");
             }
             catch (Exception ex)
             {
                 Logger.TraceEvent(TraceEventType.Error, 9,
                     "[BotManager] Failed to get agent version: " + ex);
-                return "BM-DotNet-agentunknown";
+                return BotManagerConstants.AGENT_NAME + "unknown";
             }
         }
         

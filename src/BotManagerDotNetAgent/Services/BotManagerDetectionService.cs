@@ -5,6 +5,7 @@ using System.Text;
 using System.Diagnostics;
 using Newtonsoft.Json;
 using BotManagerDotNetAgent.Config;
+using BotManagerDotNetAgent.Constants;
 using BotManagerDotNetAgent.Models;
 using BotManagerDotNetAgent.Utils;
 using BotManagerDotNetAgent.Domain;
@@ -124,7 +125,7 @@ namespace BotManagerDotNetAgent.Services
             string sessionId = GetSessionId(request, response);
             if (_config.ValidateSessionId && !CookieUtils.IsValidSessionId(sessionId))
             {
-                RedirectToBlockPage(request, response, BlockType.Deny, isPageRequest, null, 400, sessionId, "");
+                RedirectToBlockPage(request, response, BlockType.Deny, isPageRequest, null, BotManagerConstants.SESSION_ID_INVALID_BLOCK_TYPE, sessionId, "");
                 return false;
             }
 
@@ -141,21 +142,21 @@ namespace BotManagerDotNetAgent.Services
             }
             else if (string.IsNullOrWhiteSpace(customId) && !string.IsNullOrWhiteSpace(currentLoginId))
             {
-                CookieUtils.SetLoginCookie(request, response, "", 31536000);
+                CookieUtils.SetLoginCookie(request, response, "", BotManagerConstants.COOKIE_MAX_AGE);
                 Logger.TraceEvent(TraceEventType.Verbose, 1, "[BotManager] Clearing login cookie as userId is empty");
             }
             else if (customId != currentLoginId)
             {
-                CookieUtils.SetLoginCookie(request, response, customId, 31536000);
+                CookieUtils.SetLoginCookie(request, response, customId, BotManagerConstants.COOKIE_MAX_AGE);
                 Logger.TraceEvent(TraceEventType.Verbose, 2, string.Format("[BotManager] Updating login cookie. Previous {0}: {1}", currentLoginId, customId));
             }
 
-            HeaderUtils.SetHeader(response, "X-BotManager-Agent", BotManager.GetAgentVersion());
+            HeaderUtils.SetHeader(response, BotManagerConstants.AGENT_VERSION, BotManager.GetAgentVersion());
             BlockResponse detectionResult = SendDetectionRequest(request, sessionId, customId, domainName, tenantId, ip);
             if (detectionResult.ActionType.HasValue)
             {
                 int actionType = detectionResult.ActionType.Value;
-                if (actionType == Constants.BotManagerConstants.ActionType.PASS)
+                if (actionType == BotManagerConstants.ActionType.PASS)
                 {
                     if (detectionResult.DetectionType > 0)
                     {
@@ -200,9 +201,9 @@ namespace BotManagerDotNetAgent.Services
                     }
                     else
                     {
-                        HeaderUtils.SetHeader(response, "X-BotManager-Location", redirectResultUrl);
+                        HeaderUtils.SetHeader(response, BotManagerConstants.HEADER_LOCATION, redirectResultUrl);
                         HeaderUtils.SetHeader(response, "Access-Control-Allow-Origin", "*");
-                        HeaderUtils.SetHeader(response, "Access-Control-Expose-Headers", "X-BotManager-Location");
+                        HeaderUtils.SetHeader(response, "Access-Control-Expose-Headers", BotManagerConstants.HEADER_LOCATION);
                     }
                     return false;
                 }
@@ -241,9 +242,9 @@ namespace BotManagerDotNetAgent.Services
                 }
                 else
                 {
-                    HeaderUtils.SetHeader(response, "X-BotManager-Location", redirectResultUrl);
+                    HeaderUtils.SetHeader(response, BotManagerConstants.HEADER_LOCATION, redirectResultUrl);
                     HeaderUtils.SetHeader(response, "Access-Control-Allow-Origin", "*");
-                    HeaderUtils.SetHeader(response, "Access-Control-Expose-Headers", "X-BotManager-Location");
+                    HeaderUtils.SetHeader(response, "Access-Control-Expose-Headers", BotManagerConstants.HEADER_LOCATION);
                 }
                 return false;
             }
@@ -254,9 +255,9 @@ namespace BotManagerDotNetAgent.Services
 
         public bool HandleAntiBypass(object request, object response, bool isPageRequest, string sessionId, string loginId)
         {
-            string spfSidKey = CookieUtils.GetCookieValue(request, "spf_sid_key");
-            string cBkSid = CookieUtils.GetCookieValue(request, "c_bk_sid");
-            string nnbk_state = RequestUtils.GetQueryParameter(request, "nnbk_state");
+            string spfSidKey = CookieUtils.GetCookieValue(request, BotManagerConstants.ANTI_BYPASS_COOKIE_NAME);
+            string cBkSid = CookieUtils.GetCookieValue(request, BotManagerConstants.CHALLENGE_BYPASS_COOKIE_NAME);
+            string nnbk_state = RequestUtils.GetQueryParameter(request, BotManagerConstants.ANTI_BYPASS_QUERY_NAME);
             int maxAttempts = _config.PreventBypassMaxAttempts;
             bool useChallengeBypassCookie = _config.PreventBypassUseChallengeBypassCookie;
             int currentCount = 0;
@@ -265,7 +266,7 @@ namespace BotManagerDotNetAgent.Services
             {
                 if (!ValidateSpfSidKey(spfSidKey))
                 {
-                    RedirectToBlockPage(request, response, BlockType.Deny, isPageRequest, null, 300, sessionId, loginId);
+                    RedirectToBlockPage(request, response, BlockType.Deny, isPageRequest, null, BotManagerConstants.ANTI_BYPASS_DENY_BLOCK_TYPE, sessionId, loginId);
                     return false;
                 }
                 return true;
@@ -278,10 +279,10 @@ namespace BotManagerDotNetAgent.Services
                     {
                         return true;
                     }
-                    RedirectToBlockPage(request, response, BlockType.Deny, isPageRequest, null, 300, sessionId, loginId);
+                    RedirectToBlockPage(request, response, BlockType.Deny, isPageRequest, null, BotManagerConstants.ANTI_BYPASS_DENY_BLOCK_TYPE, sessionId, loginId);
                     return false;
                 }
-                RedirectToBlockPage(request, response, BlockType.BrowserChallenge, isPageRequest, "fcr=1", 301, sessionId, loginId);
+                RedirectToBlockPage(request, response, BlockType.BrowserChallenge, isPageRequest, "fcr=1", BotManagerConstants.ANTI_BYPASS_CHALLENGE_BLOCK_TYPE, sessionId, loginId);
                 return false;
             }
             if (!string.IsNullOrEmpty(nnbk_state) && !string.IsNullOrEmpty(cBkSid))
@@ -291,7 +292,7 @@ namespace BotManagerDotNetAgent.Services
                 {
                     if (currentCount >= maxAttempts)
                     {
-                        RedirectToBlockPage(request, response, BlockType.Deny, isPageRequest, null, 300, sessionId, loginId);
+                        RedirectToBlockPage(request, response, BlockType.Deny, isPageRequest, null, BotManagerConstants.ANTI_BYPASS_DENY_BLOCK_TYPE, sessionId, loginId);
                         return false;
                     }
                     else
@@ -312,7 +313,7 @@ namespace BotManagerDotNetAgent.Services
                 {
                     if (currentCount >= maxAttempts)
                     {
-                        RedirectToBlockPage(request, response, BlockType.Deny, isPageRequest, null, 300, sessionId, loginId);
+                        RedirectToBlockPage(request, response, BlockType.Deny, isPageRequest, null, BotManagerConstants.ANTI_BYPASS_DENY_BLOCK_TYPE, sessionId, loginId);
                         return false;
                     }
                     else
@@ -333,18 +334,18 @@ namespace BotManagerDotNetAgent.Services
                     CookieUtils.SetChallengeBypassCookie(request, response, newUnixMs, maxAge);
                     return true;
                 }
-                RedirectToBlockPage(request, response, BlockType.Deny, isPageRequest, null, 300, sessionId, loginId);
+                RedirectToBlockPage(request, response, BlockType.Deny, isPageRequest, null, BotManagerConstants.ANTI_BYPASS_DENY_BLOCK_TYPE, sessionId, loginId);
                 return false;
             }
-            RedirectToBlockPage(request, response, BlockType.BrowserChallenge, isPageRequest, "fcr=1", 301, sessionId, loginId);
+            RedirectToBlockPage(request, response, BlockType.BrowserChallenge, isPageRequest, "fcr=1", BotManagerConstants.ANTI_BYPASS_CHALLENGE_BLOCK_TYPE, sessionId, loginId);
             return false;
         }
 
         public BlockResponse HandleAntiBypassForResult(object request, object response, string sessionId, string loginId)
         {
-            string spfSidKey = CookieUtils.GetCookieValue(request, "spf_sid_key");
-            string cBkSid = CookieUtils.GetCookieValue(request, "c_bk_sid");
-            string nnbk_state = RequestUtils.GetQueryParameter(request, "nnbk_state");
+            string spfSidKey = CookieUtils.GetCookieValue(request, BotManagerConstants.ANTI_BYPASS_COOKIE_NAME);
+            string cBkSid = CookieUtils.GetCookieValue(request, BotManagerConstants.CHALLENGE_BYPASS_COOKIE_NAME);
+            string nnbk_state = RequestUtils.GetQueryParameter(request, BotManagerConstants.ANTI_BYPASS_QUERY_NAME);
             int maxAttempts = _config.PreventBypassMaxAttempts;
             bool useChallengeBypassCookie = _config.PreventBypassUseChallengeBypassCookie;
             int currentCount = 0;
@@ -353,7 +354,7 @@ namespace BotManagerDotNetAgent.Services
             {
                 if (!ValidateSpfSidKey(spfSidKey))
                 {
-                    return new BlockResponse(300, 300, "[BotManager] Anti-bypass check failed", null);
+                    return new BlockResponse(BotManagerConstants.ANTI_BYPASS_DENY_BLOCK_TYPE, BotManagerConstants.ANTI_BYPASS_DENY_BLOCK_TYPE, "[BotManager] Anti-bypass check failed", null);
                 }
                 return null;
             }
@@ -365,9 +366,9 @@ namespace BotManagerDotNetAgent.Services
                     {
                         return null;
                     }
-                    return new BlockResponse(300, 300, "[BotManager] Anti-bypass check failed", null);
+                    return new BlockResponse(BotManagerConstants.ANTI_BYPASS_DENY_BLOCK_TYPE, BotManagerConstants.ANTI_BYPASS_DENY_BLOCK_TYPE, "[BotManager] Anti-bypass check failed", null);
                 }
-                return new BlockResponse(301, 301, "[BotManager] Anti-bypass browser challenge required", null);
+                return new BlockResponse(BotManagerConstants.ANTI_BYPASS_CHALLENGE_BLOCK_TYPE, BotManagerConstants.ANTI_BYPASS_CHALLENGE_BLOCK_TYPE, "[BotManager] Anti-bypass browser challenge required", null);
             }
             if (!string.IsNullOrEmpty(nnbk_state) && !string.IsNullOrEmpty(cBkSid))
             {
@@ -376,7 +377,7 @@ namespace BotManagerDotNetAgent.Services
                 {
                     if (currentCount >= maxAttempts)
                     {
-                        return new BlockResponse(300, 300, "[BotManager] Anti-bypass: Max attempts exceeded", null);
+                        return new BlockResponse(BotManagerConstants.ANTI_BYPASS_DENY_BLOCK_TYPE, BotManagerConstants.ANTI_BYPASS_DENY_BLOCK_TYPE, "[BotManager] Anti-bypass: Max attempts exceeded", null);
                     }
                     else
                     {
@@ -395,7 +396,7 @@ namespace BotManagerDotNetAgent.Services
                 {
                     if (currentCount >= maxAttempts)
                     {
-                        return new BlockResponse(300, 300, "[BotManager] Anti-bypass: Max attempts exceeded", null);
+                        return new BlockResponse(BotManagerConstants.ANTI_BYPASS_DENY_BLOCK_TYPE, BotManagerConstants.ANTI_BYPASS_DENY_BLOCK_TYPE, "[BotManager] Anti-bypass: Max attempts exceeded", null);
                     }
                     else
                     {
@@ -415,9 +416,9 @@ namespace BotManagerDotNetAgent.Services
                     CookieUtils.SetChallengeBypassCookie(request, response, newUnixMs, maxAge);
                     return null;
                 }
-                return new BlockResponse(300, 300, "[BotManager] Anti-bypass: nnbk_state invalid", null);
+                return new BlockResponse(BotManagerConstants.ANTI_BYPASS_DENY_BLOCK_TYPE, BotManagerConstants.ANTI_BYPASS_DENY_BLOCK_TYPE, "[BotManager] Anti-bypass: nnbk_state invalid", null);
             }
-            return new BlockResponse(301, 301, "[BotManager] Anti-bypass browser challenge required", null);
+            return new BlockResponse(BotManagerConstants.ANTI_BYPASS_CHALLENGE_BLOCK_TYPE, BotManagerConstants.ANTI_BYPASS_CHALLENGE_BLOCK_TYPE, "[BotManager] Anti-bypass browser challenge required", null);
         }
 
         private void RedirectToBlockPage(object request, object response, BlockType blockType, bool isPageRequest, string bypassKey, int blockTypeValue, string sessionId, string loginId)
@@ -445,9 +446,9 @@ namespace BotManagerDotNetAgent.Services
             }
             else
             {
-                HeaderUtils.SetHeader(response, "X-BotManager-Location", finalRedirectUrl);
+                HeaderUtils.SetHeader(response, BotManagerConstants.HEADER_LOCATION, finalRedirectUrl);
                 HeaderUtils.SetHeader(response, "Access-Control-Allow-Origin", "*");
-                HeaderUtils.SetHeader(response, "Access-Control-Expose-Headers", "X-BotManager-Location");
+                HeaderUtils.SetHeader(response, "Access-Control-Expose-Headers", BotManagerConstants.HEADER_LOCATION);
             }
         }
 
@@ -519,7 +520,7 @@ namespace BotManagerDotNetAgent.Services
         private DetectResultResponse MakeDetectResultResponse(object request, BlockResponse detectionResult, string onlySessionId, string customId)
         {
             string bypassKey = null;
-            if (detectionResult.BlockType == 301)
+            if (detectionResult.BlockType == BotManagerConstants.ANTI_BYPASS_CHALLENGE_BLOCK_TYPE)
             {
                 bypassKey = "fcr=1";
             }
@@ -565,7 +566,7 @@ namespace BotManagerDotNetAgent.Services
             }
             if (IsAgentDisabled())
             {
-                return new DetectResultResponse(601, 0, "Agent Disabled");
+                return new DetectResultResponse(BotManagerConstants.AGENT_DISABLED_CODE, 0, "Agent Disabled");
             }
 
             string onlySessionId = GetOnlySessionId(request, response);
@@ -590,7 +591,7 @@ namespace BotManagerDotNetAgent.Services
             string sessionId = GetSessionId(request, response);
             if (_config.ValidateSessionId && !CookieUtils.IsValidSessionId(sessionId))
             {
-                BlockResponse detectionBlockResponse = new BlockResponse(400, 400, "[BotManager] Session ID is invalid", null);
+                BlockResponse detectionBlockResponse = new BlockResponse(BotManagerConstants.SESSION_ID_INVALID_BLOCK_TYPE, BotManagerConstants.SESSION_ID_INVALID_BLOCK_TYPE, "[BotManager] Session ID is invalid", null);
                 return MakeDetectResultResponse(request, detectionBlockResponse, sessionId, "");
             }
 
@@ -604,16 +605,16 @@ namespace BotManagerDotNetAgent.Services
             }
             else if (string.IsNullOrWhiteSpace(customId) && !string.IsNullOrWhiteSpace(currentLoginId))
             {
-                CookieUtils.SetLoginCookie(request, response, "", 31536000);
+                CookieUtils.SetLoginCookie(request, response, "", BotManagerConstants.COOKIE_MAX_AGE);
                 Logger.TraceEvent(TraceEventType.Verbose, 1, "[BotManager] Clearing login cookie as userId is empty");
             }
             else if (customId != currentLoginId)
             {
-                CookieUtils.SetLoginCookie(request, response, customId, 31536000);
+                CookieUtils.SetLoginCookie(request, response, customId, BotManagerConstants.COOKIE_MAX_AGE);
                 Logger.TraceEvent(TraceEventType.Verbose, 2, string.Format("[BotManager] Updating login cookie. Previous {0}: {1}", currentLoginId, customId));
             }
 
-            HeaderUtils.SetHeader(response, "X-BotManager-Agent", BotManager.GetAgentVersion());
+            HeaderUtils.SetHeader(response, BotManagerConstants.AGENT_VERSION, BotManager.GetAgentVersion());
             BlockResponse detectionResultResponse = SendDetectionRequest(request, sessionId, customId, domainName, tenantId, ip);
             DetectResultResponse detectResultResponse = MakeDetectResultResponse(request, detectionResultResponse, sessionId, customId);
 
@@ -654,17 +655,17 @@ namespace BotManagerDotNetAgent.Services
             string parametersString = string.Join(", ", parameters.Select(kvp => kvp.Key + ": " + (kvp.Value ?? "null")));
             Logger.TraceEvent(TraceEventType.Verbose, 5, "[BotManager] Sending detection request with params: " + parametersString);
             string serverResponse = HttpUtils.SendGet(
-                _config.ServerUrl + "/detect",
+                _config.ServerUrl + BotManagerConstants.API_DETECT,
                 parameters,
                 _config.HttpRequestTimeout
             );
             Logger.TraceEvent(TraceEventType.Verbose, 6, string.Format("[BotManager] Detection server response: {0}", serverResponse));
             BlockResponse result = JsonConvert.DeserializeObject<BlockResponse>(serverResponse);
-            if (result != null && result.Code == 601)
+            if (result != null && result.Code == BotManagerConstants.AGENT_DISABLED_CODE)
             {
                 lock (_agentDisabledLock)
                 {
-                    _agentDisabledUntil = DateTime.UtcNow.AddMinutes(5);
+                    _agentDisabledUntil = DateTime.UtcNow.AddMinutes(BotManagerConstants.AGENT_DISABLED_DURATION_MINUTES);
                     Logger.TraceEvent(TraceEventType.Information, 0, string.Format("[BotManager] Agent disabled (code 601). Bypassing detection until {0} UTC", _agentDisabledUntil));
                 }
             }
@@ -742,7 +743,7 @@ namespace BotManagerDotNetAgent.Services
 
         private static string GetSessionId(object request, object response)
         {
-            string sessionId = CookieUtils.GetCookieValue(request, "BM-session-id");
+            string sessionId = CookieUtils.GetCookieValue(request, BotManagerConstants.COOKIE_SESSION_ID);
             if (sessionId == null)
             {
                 sessionId = UUIDUtils.GenerateUuid();
@@ -753,12 +754,12 @@ namespace BotManagerDotNetAgent.Services
 
         private static string GetOnlySessionId(object request, object response)
         {
-            return CookieUtils.GetCookieValue(request, "BM-session-id");
+            return CookieUtils.GetCookieValue(request, BotManagerConstants.COOKIE_SESSION_ID);
         }
 
         private static string GetLoginId(object request, object response)
         {
-            string loginId = CookieUtils.GetCookieValue(request, "BM-login-id");
+            string loginId = CookieUtils.GetCookieValue(request, BotManagerConstants.COOKIE_LOGIN_ID);
             if (string.IsNullOrEmpty(loginId))
             {
                 return "";
@@ -772,7 +773,7 @@ namespace BotManagerDotNetAgent.Services
                 }
                 else
                 {
-                    CookieUtils.SetLoginCookie(request, response, decodedLoginId, 31536000);
+                    CookieUtils.SetLoginCookie(request, response, decodedLoginId, BotManagerConstants.COOKIE_MAX_AGE);
                     return decodedLoginId;
                 }
             }

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Text.RegularExpressions;
 using System.Web;
+using BotManagerDotNetAgent.Constants;
 using BotManagerDotNetAgent.Domain;
 
 namespace BotManagerDotNetAgent.Utils
@@ -27,7 +28,7 @@ namespace BotManagerDotNetAgent.Utils
                     var cookie = httpRequestBase.Cookies[key];
                     if (cookie != null)
                     {
-                        return (key == "spf_sid_key" || key == "c_bk_sid")
+                        return (key == BotManagerConstants.ANTI_BYPASS_COOKIE_NAME || key == BotManagerConstants.CHALLENGE_BYPASS_COOKIE_NAME)
                             ? TransformUtils.DecodeAntiBypass(cookie.Value)
                             : cookie.Value;
                     }
@@ -39,7 +40,7 @@ namespace BotManagerDotNetAgent.Utils
                     var cookie = httpRequest.Cookies[key];
                     if (cookie != null)
                     {
-                        return (key == "spf_sid_key" || key == "c_bk_sid")
+                        return (key == BotManagerConstants.ANTI_BYPASS_COOKIE_NAME || key == BotManagerConstants.CHALLENGE_BYPASS_COOKIE_NAME)
                             ? TransformUtils.DecodeAntiBypass(cookie.Value)
                             : cookie.Value;
                     }
@@ -51,7 +52,7 @@ namespace BotManagerDotNetAgent.Utils
                     var cookie = httpListenerRequest.Cookies[key];
                     if (cookie != null)
                     {
-                        return (key == "spf_sid_key" || key == "c_bk_sid")
+                        return (key == BotManagerConstants.ANTI_BYPASS_COOKIE_NAME || key == BotManagerConstants.CHALLENGE_BYPASS_COOKIE_NAME)
                             ? TransformUtils.DecodeAntiBypass(cookie.Value)
                             : cookie.Value;
                     }
@@ -97,7 +98,7 @@ namespace BotManagerDotNetAgent.Utils
 
         public static void SetSessionCookie(object request, object response, string sessionId)
         {
-            SetCookie(request, response, "BM-session-id", sessionId, 3600);
+            SetCookie(request, response, BotManagerConstants.COOKIE_SESSION_ID, sessionId, 3600);
         }
 
         public static void SetLoginCookie(object request, object response, string loginId, int maxAge)
@@ -106,7 +107,7 @@ namespace BotManagerDotNetAgent.Utils
             {
                 var mainDomain = GetMainDomain(request);
                 var encodedValue = TransformUtils.EncodeBase64(loginId);
-                SetResponseHeaderCookie(response, "BM-login-id", encodedValue, mainDomain, maxAge);
+                SetResponseHeaderCookie(response, BotManagerConstants.COOKIE_LOGIN_ID, encodedValue, mainDomain, maxAge);
             }
             catch (Exception ex)
             {
@@ -119,7 +120,7 @@ namespace BotManagerDotNetAgent.Utils
             try
             {
                 var encodedValue = TransformUtils.EncodeAntiBypass(value);
-                SetCookie(request, response, "spf_sid_key", encodedValue, maxAge);
+                SetCookie(request, response, BotManagerConstants.ANTI_BYPASS_COOKIE_NAME, encodedValue, maxAge);
                 Logger.TraceEvent(TraceEventType.Verbose, 0, "[CookieUtils] Set anti-bypass cookie");
             }
             catch (Exception ex)
@@ -203,12 +204,12 @@ namespace BotManagerDotNetAgent.Utils
         public static void SetChallengeBypassCookie(object request, object response, string value, int maxAge)
         {
             var encodedValue = TransformUtils.EncodeAntiBypass(value);
-            SetCookie(request, response, "c_bk_sid", encodedValue, maxAge);
+            SetCookie(request, response, BotManagerConstants.CHALLENGE_BYPASS_COOKIE_NAME, encodedValue, maxAge);
         }
 
         public static void RemoveChallengeBypassCookie(object request, object response) 
         {
-            SetCookie(request, response, "c_bk_sid", "", 0);
+            SetCookie(request, response, BotManagerConstants.CHALLENGE_BYPASS_COOKIE_NAME, "", 0);
         }
 
         public static bool IsValidSessionId(string sessionId)
