@@ -31,7 +31,7 @@ namespace BotManagerDotNetAgent.Config
 
         private BotManagerConfig(string tenantId, string domainName, string serverUrl, string protectionUrl,
             int httpRequestTimeout, string logLevel, List<string> goodBots = null,
-            bool preventBypass = false, int preventBypassMinutes = 5, int PreventBypassGraceSeconds = 30,
+            bool preventBypass = false, int preventBypassMinutes = 5, int preventBypassGraceSeconds = 30,
             bool cookieDomainPrefixedWithDot = true, int preventBypassMaxAttempts = 3,
             int preventBypassChallengeBypassCookieMaxAge = 3600, bool preventBypassUseChallengeBypassCookie = true,
             bool validateSessionId = true)
@@ -44,7 +44,7 @@ namespace BotManagerDotNetAgent.Config
             LogLevel = !string.IsNullOrEmpty(logLevel) ? logLevel.ToUpper() : "ERROR";
             PreventBypass = preventBypass;
             PreventBypassMinutes = preventBypassMinutes > 0 ? preventBypassMinutes : 5;
-            this.PreventBypassGraceSeconds = PreventBypassGraceSeconds > 0 ? PreventBypassGraceSeconds : 30;
+            PreventBypassGraceSeconds = preventBypassGraceSeconds > 0 ? preventBypassGraceSeconds : 30;
             GoodBots = goodBots ?? new List<string>();
             CookieDomainPrefixedWithDot = cookieDomainPrefixedWithDot;
             PreventBypassMaxAttempts = preventBypassMaxAttempts > 0 ? preventBypassMaxAttempts : 3;
@@ -133,9 +133,9 @@ namespace BotManagerDotNetAgent.Config
                 return this;
             }
 
-            public Builder PreventBypassGraceSeconds(int PreventBypassGraceSeconds)
+            public Builder PreventBypassGraceSeconds(int preventBypassGraceSeconds)
             {
-                _preventBypassGraceSeconds = PreventBypassGraceSeconds;
+                _preventBypassGraceSeconds = preventBypassGraceSeconds;
                 return this;
             }
 

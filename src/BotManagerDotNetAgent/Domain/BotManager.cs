@@ -86,7 +86,7 @@ namespace BotManagerDotNetAgent.Domain
                     return true; // Proceed if not initialized
                 }
 
-                return GetInstance()._detectionService.HandleScreenApi(request, response, parameters);
+                return GetInstance()._detectionService.HandleDetectPage(request, response, parameters);
             }
             catch (Exception ex)
             {
@@ -125,7 +125,7 @@ namespace BotManagerDotNetAgent.Domain
                     return true; // Proceed if not initialized
                 }
 
-                return GetInstance()._detectionService.HandleConsoleApi(request, response, parameters);
+                return GetInstance()._detectionService.HandleDetectApi(request, response, parameters);
             }
             catch (Exception ex)
             {
@@ -170,7 +170,7 @@ namespace BotManagerDotNetAgent.Domain
             catch (Exception ex)
             {
                 Logger.TraceEvent(TraceEventType.Error, 13,
-                    "[BotManager] Error during DetectApi: " + ex.Message);
+                    "[BotManager] Error during DetectResult: " + ex.Message);
                 return new Models.DetectResultResponse(999,
                     0, ex.Message, null);
             }

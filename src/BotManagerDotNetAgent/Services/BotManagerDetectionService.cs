@@ -25,7 +25,7 @@ namespace BotManagerDotNetAgent.Services
             Logger.TraceEvent(TraceEventType.Information, 0, string.Format("[BotManager] DetectionService initialized with logLevel: {0}", config.LogLevel));
         }
 
-        public bool HandleScreenApi(object request, object response, Dictionary<string, string> parameters = null)
+        public bool HandleDetectPage(object request, object response, Dictionary<string, string> parameters = null)
         {
             try
             {
@@ -33,12 +33,12 @@ namespace BotManagerDotNetAgent.Services
             }
             catch (Exception e)
             {
-                HandleException(e, "HandleScreenApi");
+                HandleException(e, "HandleDetectPage");
                 return true;
             }
         }
 
-        public bool HandleConsoleApi(object request, object response, Dictionary<string, string> parameters = null)
+        public bool HandleDetectApi(object request, object response, Dictionary<string, string> parameters = null)
         {
             try
             {
@@ -46,7 +46,7 @@ namespace BotManagerDotNetAgent.Services
             }
             catch (Exception e)
             {
-                HandleException(e, "HandleScreenApi");
+                HandleException(e, "HandleDetectApi");
                 return true;
             }
         }
@@ -59,7 +59,7 @@ namespace BotManagerDotNetAgent.Services
             }
             catch (Exception e)
             {
-                HandleException(e, "HandleScreenApi");
+                HandleException(e, "HandleDetectResult");
                 return new DetectResultResponse(999, 0, e.Message);
             }
         }
@@ -298,8 +298,8 @@ namespace BotManagerDotNetAgent.Services
                     else
                     {
                         int newCount = currentCount + 1;
-                        string newUnixMs = ((long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds).ToString();
-                        string newValue = string.Format("{0}:{1}", newUnixMs, newCount);
+                        string newUnixSeconds = ((long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds).ToString();
+                        string newValue = string.Format("{0}:{1}", newUnixSeconds, newCount);
                         CookieUtils.SetChallengeBypassCookie(request, response, newValue, maxAge);
                         Logger.TraceEvent(TraceEventType.Verbose, 5, string.Format("[BotManager] Anti-bypass: Incremented c_bk_sid count to {0}", newCount));
                         return true;
@@ -319,8 +319,8 @@ namespace BotManagerDotNetAgent.Services
                     else
                     {
                         int newCount = currentCount + 1;
-                        string newUnixMs = ((long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds).ToString();
-                        string newValue = string.Format("{0}:{1}", newUnixMs, newCount);
+                        string newUnixSeconds = ((long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds).ToString();
+                        string newValue = string.Format("{0}:{1}", newUnixSeconds, newCount);
                         CookieUtils.SetChallengeBypassCookie(request, response, newValue, maxAge);
                         return true;
                     }
@@ -330,8 +330,8 @@ namespace BotManagerDotNetAgent.Services
             {
                 if (ValidateNnbkState(nnbk_state))
                 {
-                    string newUnixMs = ((long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds).ToString() + ":1";
-                    CookieUtils.SetChallengeBypassCookie(request, response, newUnixMs, maxAge);
+                    string newValue = ((long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds).ToString() + ":1";
+                    CookieUtils.SetChallengeBypassCookie(request, response, newValue, maxAge);
                     return true;
                 }
                 RedirectToBlockPage(request, response, BlockType.Deny, isPageRequest, null, BotManagerConstants.ANTI_BYPASS_DENY_BLOCK_TYPE, sessionId, loginId);
@@ -382,8 +382,8 @@ namespace BotManagerDotNetAgent.Services
                     else
                     {
                         int newCount = currentCount + 1;
-                        string newUnixMs = ((long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds).ToString();
-                        string newValue = string.Format("{0}:{1}", newUnixMs, newCount);
+                        string newUnixSeconds = ((long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds).ToString();
+                        string newValue = string.Format("{0}:{1}", newUnixSeconds, newCount);
                         CookieUtils.SetChallengeBypassCookie(request, response, newValue, maxAge);
                         return null;
                     }
@@ -401,8 +401,8 @@ namespace BotManagerDotNetAgent.Services
                     else
                     {
                         int newCount = currentCount + 1;
-                        string newUnixMs = ((long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds).ToString();
-                        string newValue = string.Format("{0}:{1}", newUnixMs, newCount);
+                        string newUnixSeconds = ((long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds).ToString();
+                        string newValue = string.Format("{0}:{1}", newUnixSeconds, newCount);
                         CookieUtils.SetChallengeBypassCookie(request, response, newValue, maxAge);
                         return null;
                     }
@@ -412,8 +412,8 @@ namespace BotManagerDotNetAgent.Services
             {
                 if (ValidateNnbkState(nnbk_state))
                 {
-                    string newUnixMs = ((long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds).ToString() + ":1";
-                    CookieUtils.SetChallengeBypassCookie(request, response, newUnixMs, maxAge);
+                    string newValue = ((long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds).ToString() + ":1";
+                    CookieUtils.SetChallengeBypassCookie(request, response, newValue, maxAge);
                     return null;
                 }
                 return new BlockResponse(BotManagerConstants.ANTI_BYPASS_DENY_BLOCK_TYPE, BotManagerConstants.ANTI_BYPASS_DENY_BLOCK_TYPE, "[BotManager] Anti-bypass: nnbk_state invalid", null);
@@ -517,7 +517,7 @@ namespace BotManagerDotNetAgent.Services
             }
         }
 
-        private DetectResultResponse MakeDetectResultResponse(object request, BlockResponse detectionResult, string onlySessionId, string customId)
+        private DetectResultResponse MakeDetectResultResponse(object request, BlockResponse detectionResult, string sessionId, string customId)
         {
             string bypassKey = null;
             if (detectionResult.BlockType == BotManagerConstants.ANTI_BYPASS_CHALLENGE_BLOCK_TYPE)
@@ -531,14 +531,14 @@ namespace BotManagerDotNetAgent.Services
             if (!string.IsNullOrEmpty(detectionResult.ScreenUrl))
             {
                 Logger.TraceEvent(TraceEventType.Verbose, 3, string.Format("[BotManager] ProcessDetectionResult - Using screenUrl: {0}", detectionResult.ScreenUrl));
-                redirectUrlResult = BuildRedirectUrlFromScreenUrl(detectionResult, onlySessionId, customId, referer);
+                redirectUrlResult = BuildRedirectUrlFromScreenUrl(detectionResult, sessionId, customId, referer);
             }
             else
             {
                 Logger.TraceEvent(TraceEventType.Verbose, 3, string.Format("[BotManager] ProcessDetectionResult - Using secondVerifyType: {0}", detectionResult.SecondVerifyType));
                 BlockType blockType = BlockTypeExtensions.FromSecondVerifyType(detectionResult.SecondVerifyType);
                 string url = _config.ProtectionUrl + blockType.GetUrl();
-                redirectUrlResult = BuildRedirectUrl(url, detectionResult, onlySessionId, customId, referer, true, bypassKey);
+                redirectUrlResult = BuildRedirectUrl(url, detectionResult, sessionId, customId, referer, true, bypassKey);
             }
 
             return new DetectResultResponse(
@@ -546,7 +546,7 @@ namespace BotManagerDotNetAgent.Services
                 blockType: detectionResult.DetectionType,
                 message: detectionResult.Message,
                 whitelistCodes: detectionResult.WhitelistCodes,
-                sessionId: onlySessionId,
+                sessionId: sessionId,
                 loginId: customId,
                 redirectUrl: redirectUrlResult,
                 originalUrl: PageUtils.GetAbsoluteUri(request),

@@ -65,7 +65,7 @@ namespace BotManagerDotNetAgent.Utils
             }
             catch (Exception ex)
             {
-                Logger.TraceEvent(TraceEventType.Error,0, "[HeaderUtil] Failed to set header: " + ex.Message);
+                Logger.TraceEvent(TraceEventType.Error,0, "[HeaderUtils] Failed to set header: " + ex.Message);
             }
         }
 
@@ -106,7 +106,7 @@ namespace BotManagerDotNetAgent.Utils
                     }
                 }
 
-                Logger.TraceEvent(TraceEventType.Warning, 0, "[HeaderUtil] Failed to find header: " + key);
+                Logger.TraceEvent(TraceEventType.Warning, 0, "[HeaderUtils] Failed to find header: " + key);
                 return null;
             }
             catch (Exception ex)

@@ -105,7 +105,7 @@ namespace BotManagerDotNetAgent.Utils
             }
             catch (Exception ex)
             {
-                Logger.TraceEvent(TraceEventType.Error, 0, $"[IpUtils] Failed to get client IP: {ex.Message}");
+                Logger.TraceEvent(TraceEventType.Error, 0, $"[IPUtils] Failed to get client IP: {ex.Message}");
             }
 
             return "";
