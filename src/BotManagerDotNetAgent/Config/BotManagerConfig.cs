@@ -48,8 +48,10 @@ namespace BotManagerDotNetAgent.Config
             GoodBots = goodBots ?? new List<string>();
             CookieDomainPrefixedWithDot = cookieDomainPrefixedWithDot;
             PreventBypassMaxAttempts = preventBypassMaxAttempts > 0 ? preventBypassMaxAttempts : 3;
-            PreventBypassChallengeBypassCookieMaxAge = preventBypassChallengeBypassCookieMaxAge > 0 ? preventBypassChallengeBypassCookieMaxAge : 3600;            PreventBypassUseChallengeBypassCookie = preventBypassUseChallengeBypassCookie;
-            ValidateSessionId = validateSessionId;        }
+            PreventBypassChallengeBypassCookieMaxAge = preventBypassChallengeBypassCookieMaxAge > 0 ? preventBypassChallengeBypassCookieMaxAge : 3600;
+            PreventBypassUseChallengeBypassCookie = preventBypassUseChallengeBypassCookie;
+            ValidateSessionId = validateSessionId;
+        }
 
         public string TenantId { get; set; }
         public string DomainName { get; set; }

@@ -436,9 +436,8 @@ namespace BotManagerDotNetAgent.Services
             {
                 referer = PageUtils.GetAbsoluteUri(request);
             }
-            string redirectUrl = referer;
             string url = _config.ProtectionUrl + blockType.GetUrl();
-            string finalRedirectUrl = BuildRedirectUrl(url, blockResponse, sessionId, loginId, redirectUrl, isPageRequest, bypassKey);
+            string finalRedirectUrl = BuildRedirectUrl(url, blockResponse, sessionId, loginId, referer, isPageRequest, bypassKey);
             Logger.TraceEvent(TraceEventType.Information, 13, string.Format("[BotManager] Redirecting to {0} page: {1}", blockType, finalRedirectUrl));
             if (isPageRequest)
             {
@@ -678,7 +677,7 @@ namespace BotManagerDotNetAgent.Services
             {
                 return true;
             }
-            ReflectionUtils.InvokeMethod(response, "Write", (Type[])null, (object[])null);
+            ReflectionUtils.InvokeMethod(response, "Write", null, null);
             return false;
         }
 

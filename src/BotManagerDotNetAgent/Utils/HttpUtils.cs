@@ -101,8 +101,7 @@ namespace BotManagerDotNetAgent.Utils
                         using (var response = ((HttpWebRequest)asyncRequest.AsyncState).EndGetResponse(asyncRequest))
                         using (var streamReader = new StreamReader(response.GetResponseStream() ?? Stream.Null, Encoding.UTF8))
                         {
-                            var responseText = streamReader.ReadToEnd();
-                            tcs.SetResult(responseText);
+                            tcs.SetResult(streamReader.ReadToEnd());
                         }
                     }
                     catch (Exception ex)

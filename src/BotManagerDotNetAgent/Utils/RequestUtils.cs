@@ -12,13 +12,13 @@ namespace BotManagerDotNetAgent.Utils {
 		public static string GetQueryParameter(object request, string paramName) {
 			try {
 				if (request is HttpRequestBase httpRequestBase) {
-					string? paramValue = httpRequestBase.QueryString[paramName];
+					string paramValue = httpRequestBase.QueryString[paramName];
 					Logger.TraceEvent(TraceEventType.Verbose, 0,
 					                                 $"[RequestUtils] Found param {paramName} with value: {paramValue}");
 					return paramValue;
 				}
 				if (request is HttpRequest httpRequest) {
-					string? paramValue = httpRequest.QueryString[paramName];
+					string paramValue = httpRequest.QueryString[paramName];
 					Logger.TraceEvent(TraceEventType.Verbose, 0,
 					                                 $"[RequestUtils] Found param {paramName} with value: {paramValue}");
 					return paramValue;

@@ -17,8 +17,7 @@ namespace BotManagerDotNetAgent.Utils {
             if (decoded == null) {
                 return "";
             }
-            var encoded = Convert.ToBase64String(Encoding.UTF8.GetBytes(decoded));
-            return encoded;
+            return Convert.ToBase64String(Encoding.UTF8.GetBytes(decoded));
         }
 
         //*URL IISv3
